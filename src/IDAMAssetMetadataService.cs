@@ -1,4 +1,3 @@
-using EPiServer.Cms.WelcomeIntegration.UI.Internal.Extension;
 using EPiServer.Framework.Serialization;
 using System.Collections.Generic;
 using System.Text.Json;

@@ -51,8 +51,9 @@ namespace EPiServer.Cms.WelcomeIntegration.UI.Controllers
                 return BadRequest(ModelState);
             }
 
-            // Only absolute URIs are accepted; a relative path is rejected as invalid.
-            if (!Uri.TryCreate(mapIdentityRequest.ExternalUrl, UriKind.Absolute, out var externalUrl))
+            // Only absolute URIs are accepted; a relative path is rejected as invalid, also a rooted
+            // one that Unix would take for an absolute file URI.
+            if (!Uri.TryCreate(mapIdentityRequest.ExternalUrl, UriKind.Absolute, out var externalUrl) || mapIdentityRequest.ExternalUrl.StartsWith('/'))
             {
                 ModelState.AddModelError("ExternalUrl", "'externalUrl' must be valid URI");
                 return BadRequest(ModelState);

@@ -1,4 +1,3 @@
-using EPiServer.Cms.WelcomeIntegration.UI.Internal.Extension;
 using System.Collections.Generic;
 using System.Text.Json;
 using EPiServer.Cms.WelcomeIntegration.Core;
@@ -8,9 +7,9 @@ namespace EPiServer.Cms.WelcomeIntegration.UI.Internal.Service;
 public interface IDAMAssetTrackingService
 {
     /// <summary>
-    /// Returns the metadata entries added and removed for the identity as two separate lists.
+    /// Returns the metadata entries removed and added for the identity as two separate lists.
     /// </summary>
-    Task<(IList<TrackingData> AddedMetadata, IList<TrackingData> RemovedMetadata)> Sync(DAMAssetIdentity identity);
+    Task<(IList<TrackingData> RemovedList, IList<TrackingData> TrackedList)> Sync(DAMAssetIdentity identity);
 
     /// <summary>
     /// A null laterThan sets no lower time bound.
