@@ -1,0 +1,118 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using EPiServer.Cms.WelcomeIntegration.Core;
+using EPiServer.Cms.WelcomeIntegration.UI.Internal.Service;
+using EPiServer.Core;
+using Example;
+using Microsoft.Extensions.DependencyInjection;
+using Optimizely.Cmp.Client;
+using Xunit;
+
+namespace Tests;
+
+public class TrackingTests
+{
+    private const string Photo = "6f1c2a8e-0d4b-4b7e-9a51-3c2d1e0f9a11";
+    private const string JobRoute = "/jobs/4b52d829-5c5e-4fea-9af0-c6a09805fefe";
+
+    [Fact]
+    public async Task Job_tells_the_platform_where_an_asset_is_used()
+    {
+        using var site = new Site();
+        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
+        var client = site.CreateClient();
+        var contentLink = (await site.Map($"https://cmp.test/assets/{Photo}", "Photo", "Image")).GetProperty("contentLink").GetString();
+        await site.SavePage(new { name = "Home", image = contentLink });
+
+        var first = await (await client.PostAsync(JobRoute, null)).Content.ReadFromJsonAsync<JsonElement>();
+        var tracking = Assert.Single(Trackings(site, contentLink!));
+        var second = await (await client.PostAsync(JobRoute, null)).Content.ReadFromJsonAsync<JsonElement>();
+        await site.SavePage(new { name = "Home" });
+        var third = await (await client.PostAsync(JobRoute, null)).Content.ReadFromJsonAsync<JsonElement>();
+
+        Assert.Equal("Finished Sync Task for 1/1 items.", first.GetProperty("result").GetString()!.Trim());
+        Assert.Contains("Items count 1", first.GetProperty("messages").EnumerateArray().Select(m => m.GetString()));
+        var home = site.Get<IContentRepository>().Get<IContent>(site.Get<PageNames>()["Home"]);
+        Assert.Equal((home.ContentGuid.ToString(), "/home/"), (tracking.ContentUsageGuid, tracking.ContentUri));
+        Assert.False(string.IsNullOrEmpty(tracking.TrackingId));
+        Assert.Equal("Finished Sync Task for 0/0 items.", second.GetProperty("result").GetString()!.Trim());
+        Assert.Equal("Finished Sync Task for 1/1 items.", third.GetProperty("result").GetString()!.Trim());
+        Assert.Empty(Trackings(site, contentLink!));
+    }
+
+    [Fact]
+    public async Task Moved_page_is_untracked_under_its_old_url_and_tracked_under_the_new()
+    {
+        using var site = new Site();
+        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
+        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(new DAMMetadata("Photo", DAMAssetType.Image)), true)!;
+        site.Get<IContentRepository>().Save(new ExamplePage { Name = "Unused" });
+        var page = new ExamplePage { Name = "Old", Image = identity.ContentLink };
+        site.Get<IContentRepository>().Save(page);
+        var tracking = site.Get<IDAMAssetTrackingService>();
+
+        Assert.Single(tracking.GetSyncCandidates(null));
+        await tracking.Sync(identity);
+        Assert.Empty(tracking.GetSyncCandidates(null));
+        page.Name = "New";
+        site.Get<IContentRepository>().Save(page);
+        var candidate = Assert.Single(tracking.GetSyncCandidates(null));
+        var (removed, tracked) = await tracking.Sync(candidate);
+
+        Assert.Equal("/old/", Assert.Single(removed).ContentUri);
+        Assert.Equal("/new/", Assert.Single(tracked).ContentUri);
+        Assert.Equal("/new/", Assert.Single(Trackings(site, identity.ContentLink.ToString())).ContentUri);
+    }
+
+    [Fact]
+    public async Task Usage_through_a_block_counts_for_the_page_that_holds_it()
+    {
+        using var site = new Site();
+        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
+        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(new DAMMetadata("Photo", DAMAssetType.Image)), true)!;
+        var repository = site.Get<IContentRepository>();
+        var block = repository.Save(new TeaserBlock { Name = "Teaser", Image = identity.ContentLink });
+        var page = new LandingPage { Name = "Landing", Teaser = block };
+        repository.Save(page);
+
+        var (_, tracked) = await site.Get<IDAMAssetTrackingService>().Sync(identity);
+
+        Assert.Equal((page.ContentGuid.ToString(), "/landing/"), (Assert.Single(tracked).ContentUsageGuid, tracked[0].ContentUri));
+    }
+
+    [Theory]
+    [InlineData(HttpStatusCode.NotFound, 0)]
+    [InlineData(HttpStatusCode.InternalServerError, 1)]
+    public async Task Untrack_failure_drops_the_record_only_when_the_platform_lacks_it(HttpStatusCode status, int kept)
+    {
+        using var site = new Site(services => services.AddSingleton<ICmpLineageClient>(new FailingLineageClient(status)));
+        var metadata = new DAMMetadata("Photo", DAMAssetType.Image, [new TrackingData(Guid.NewGuid().ToString(), "/gone/", "t1")]);
+        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(metadata), true)!;
+
+        var (removed, _) = await site.Get<IDAMAssetTrackingService>().Sync(identity);
+
+        Assert.Equal(1 - kept, removed.Count);
+        Assert.Equal(kept, Trackings(site, identity.ContentLink.ToString()).Count);
+    }
+
+    private static IList<TrackingData> Trackings(Site site, string contentLink)
+        => site.Get<IDAMAssetIdentityResolver>().Get(ContentReference.Parse(contentLink))!.Metadata!.Trackings ?? [];
+
+    public class TeaserBlock : ContentData
+    {
+        public ContentReference? Image { get; set; }
+    }
+
+    public class LandingPage : PageData
+    {
+        public ContentReference? Teaser { get; set; }
+    }
+
+    private class FailingLineageClient(HttpStatusCode status) : ICmpLineageClient
+    {
+        public Task<T?> Track<T>(string assetId, object payload) => throw new NotSupportedException();
+
+        public Task<T?> UnTrack<T>(string assetId, string trackingId, object? payload) => throw new HttpRequestException("Failed", null, status);
+    }
+}
