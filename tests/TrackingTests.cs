@@ -20,8 +20,8 @@ public class TrackingTests
     public async Task Job_tells_the_platform_where_an_asset_is_used()
     {
         using var site = new Site();
-        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
         var client = site.CreateClient();
+        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
         var contentLink = (await site.Map($"https://cmp.test/assets/{Photo}", "Photo", "Image")).GetProperty("contentLink").GetString();
         await site.SavePage(new { name = "Home", image = contentLink });
 
@@ -45,8 +45,7 @@ public class TrackingTests
     public async Task Moved_page_is_untracked_under_its_old_url_and_tracked_under_the_new()
     {
         using var site = new Site();
-        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
-        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(new DAMMetadata("Photo", DAMAssetType.Image)), true)!;
+        var identity = MapPhoto(site, new DAMMetadata("Photo", DAMAssetType.Image));
         site.Get<IContentRepository>().Save(new ExamplePage { Name = "Unused" });
         var page = new ExamplePage { Name = "Old", Image = identity.ContentLink };
         site.Get<IContentRepository>().Save(page);
@@ -69,8 +68,7 @@ public class TrackingTests
     public async Task Usage_through_a_block_counts_for_the_page_that_holds_it()
     {
         using var site = new Site();
-        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
-        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(new DAMMetadata("Photo", DAMAssetType.Image)), true)!;
+        var identity = MapPhoto(site, new DAMMetadata("Photo", DAMAssetType.Image));
         var repository = site.Get<IContentRepository>();
         var block = repository.Save(new TeaserBlock { Name = "Teaser", Image = identity.ContentLink });
         var page = new LandingPage { Name = "Landing", Teaser = block };
@@ -88,12 +86,21 @@ public class TrackingTests
     {
         using var site = new Site(services => services.AddSingleton<ICmpLineageClient>(new FailingLineageClient(status)));
         var metadata = new DAMMetadata("Photo", DAMAssetType.Image, [new TrackingData(Guid.NewGuid().ToString(), "/gone/", "t1")]);
-        var identity = site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(metadata), true)!;
+        var identity = MapPhoto(site, metadata);
 
         var (removed, _) = await site.Get<IDAMAssetTrackingService>().Sync(identity);
 
         Assert.Equal(1 - kept, removed.Count);
         Assert.Equal(kept, Trackings(site, identity.ContentLink.ToString()).Count);
+    }
+
+    /// <summary>
+    /// Maps the photo that the platform holds, as the content creation store does.
+    /// </summary>
+    private static DAMAssetIdentity MapPhoto(Site site, DAMMetadata metadata)
+    {
+        site.WriteAssets(new Dictionary<string, object> { [Photo] = new { url = "https://cdn.test/photo.jpg" } });
+        return site.Get<IDAMAssetIdentityResolver>().Get(new Uri($"https://cmp.test/assets/{Photo}"), JsonSerializer.Serialize(metadata), true)!;
     }
 
     private static IList<TrackingData> Trackings(Site site, string contentLink)
