@@ -43,7 +43,7 @@ internal class CmpClient(IOptions<CmpClientOptions> options) : ICmpAssetClient, 
 
     public Task<T?> UnTrack<T>(string assetId, string trackingId, object? payload)
     {
-        if (!_trackings.TryGetValue(trackingId, out var trackedAssetId) || trackedAssetId != Key(assetId) || !_trackings.TryRemove(trackingId, out _))
+        if (!_trackings.TryRemove(KeyValuePair.Create(trackingId, Key(assetId))))
         {
             throw NotFound($"Tracking {trackingId}");
         }
