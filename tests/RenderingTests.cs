@@ -71,14 +71,14 @@ public class RenderingTests
 
     [Theory]
     [InlineData(DAMAssetType.Image, "<img src=\"https://cmp.test/a\" title=\"T\"></img>")]
-    [InlineData(DAMAssetType.Video, "<img src=\"https://cmp.test/a\" title=\"T\"></img>")]
+    [InlineData(DAMAssetType.Video, "<video controls=\"\" title=\"T\"><source src=\"https://cmp.test/a\"></source>Your browser does not support HTML5 video.\r\n</video>")]
     [InlineData(DAMAssetType.File, "<div title=\"T\">T</div>")]
     [InlineData(DAMAssetType.Asset, "")]
     public void Fallback_follows_the_asset_type(DAMAssetType type, string expected)
     {
         var identity = new DAMAssetIdentity { DAMAssetUri = new Uri("https://cmp.test/a"), Metadata = new DAMMetadata("T", type) };
 
-        Assert.Equal(expected, Write(DAMAssetHtmlContentService.GetFallbackHtmlContent(identity)));
+        Assert.Equal(expected.Replace("\r\n", Environment.NewLine), Write(DAMAssetHtmlContentService.GetFallbackHtmlContent(identity)));
     }
 
     [Theory]

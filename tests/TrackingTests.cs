@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -79,6 +80,35 @@ public class TrackingTests
         Assert.Equal((page.ContentGuid.ToString(), "/landing/"), (Assert.Single(tracked).ContentUsageGuid, tracked[0].ContentUri));
     }
 
+    [Fact]
+    public async Task Untracking_one_url_of_a_page_keeps_its_other_trackings()
+    {
+        using var site = new Site();
+        var page = new ExamplePage { Name = "Home", ContentGuid = Guid.NewGuid() };
+        var current = new TrackingData(page.ContentGuid.ToString(), "/home/", "t1");
+        var identity = MapPhoto(site, new DAMMetadata("Photo", DAMAssetType.Image, [current, new TrackingData(current.ContentUsageGuid, "/old/", "t2")]));
+        page.Image = identity.ContentLink;
+        site.Get<IContentRepository>().Save(page);
+
+        await site.Get<IDAMAssetTrackingService>().Sync(identity);
+
+        Assert.Equal(current, Assert.Single(Trackings(site, identity.ContentLink.ToString())));
+    }
+
+    [Fact]
+    public async Task An_owner_that_cannot_be_loaded_leaves_the_other_usages_tracked()
+    {
+        using var site = new Site(services => services.AddSingleton<IContentRepository>(s => new RepositoryFailingFor("Broken",
+            (IContentRepository)ActivatorUtilities.CreateInstance(s, services.First(d => d.ServiceType == typeof(IContentRepository)).ImplementationType!))));
+        var identity = MapPhoto(site, new DAMMetadata("Photo", DAMAssetType.Image));
+        site.Get<IContentRepository>().Save(new ExamplePage { Name = "Broken", Image = identity.ContentLink });
+        site.Get<IContentRepository>().Save(new ExamplePage { Name = "Home", Image = identity.ContentLink });
+
+        var (_, tracked) = await site.Get<IDAMAssetTrackingService>().Sync(identity);
+
+        Assert.Equal("/home/", Assert.Single(tracked).ContentUri);
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.NotFound, 0)]
     [InlineData(HttpStatusCode.InternalServerError, 1)]
@@ -114,6 +144,19 @@ public class TrackingTests
     public class LandingPage : PageData
     {
         public ContentReference? Teaser { get; set; }
+    }
+
+    private class RepositoryFailingFor(string name, IContentRepository repository) : IContentRepository
+    {
+        public T Get<T>(ContentReference contentLink) where T : IContent => repository.Get<T>(contentLink);
+
+        public T Get<T>(ContentReference contentLink, CultureInfo language) where T : IContent
+            => repository.Get<T>(contentLink).Name == name ? throw new InvalidOperationException("Cannot load") : repository.Get<T>(contentLink, language);
+
+        public ContentReference Save(IContent content) => repository.Save(content);
+
+        public IEnumerable<ReferenceInformation> GetReferencesToContent(ContentReference contentLink, bool includeDescendents)
+            => repository.GetReferencesToContent(contentLink, includeDescendents);
     }
 
     private class FailingLineageClient(HttpStatusCode status) : ICmpLineageClient

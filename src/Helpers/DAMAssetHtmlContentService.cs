@@ -186,12 +186,11 @@ public static class DAMAssetHtmlContentService
             { "title", assetIdentity.Metadata?.Title },
         };
 
-        // Video also passes "image/", so a video asset falls back to an img tag; "application/" is
-        // not in the allow-list, so files fall back to a div holding the title.
+        // "application/" is not in the allow-list, so files fall back to a div holding the title.
         return assetIdentity.Metadata?.Type switch
         {
             DAMAssetType.Image => RenderMedia(customMetaData, "image/", true),
-            DAMAssetType.Video => RenderMedia(customMetaData, "image/", true),
+            DAMAssetType.Video => RenderMedia(customMetaData, "video/", true),
             DAMAssetType.File => RenderRawFiles(customMetaData, "application/"),
             _ => HtmlString.Empty,
         };

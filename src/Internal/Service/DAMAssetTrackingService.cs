@@ -175,10 +175,10 @@ public class DAMAssetTrackingService : IDAMAssetTrackingService
         var trackingUpdated = false;
         if (removedList != null && removedList.Any())
         {
-            // Trackings are filtered by content GUID, not by tracking id. If a page was both
-            // removed under its old URL and re-added under its new one, only the newly tracked
-            // entry survives, because it is concatenated afterwards.
-            currentTrackings = currentTrackings.Where(x => !removedList.Any(y => y.ContentUsageGuid == x.ContentUsageGuid)).ToList();
+            // Trackings are filtered by tracking id, so a page tracked under other URLs keeps those
+            // trackings. A page removed under its old URL and re-added under its new one keeps only
+            // the newly tracked entry, because it is concatenated afterwards.
+            currentTrackings = currentTrackings.Where(x => !removedList.Any(y => y.TrackingId == x.TrackingId)).ToList();
             trackingUpdated = true;
         }
 
@@ -261,15 +261,15 @@ public class DAMAssetTrackingService : IDAMAssetTrackingService
             {
                 var current = process.Dequeue();
 
-                // Is property on page or other contentdata
-                if (_contentRepository.Get<IContent>(current.OwnerID, current.OwnerLanguage) is PageData)
-                {
-                    references.Add(current);
-                    continue;
-                }
-
                 try
                 {
+                    // Is property on page or other contentdata
+                    if (_contentRepository.Get<IContent>(current.OwnerID, current.OwnerLanguage) is PageData)
+                    {
+                        references.Add(current);
+                        continue;
+                    }
+
                     foreach (var extra in _contentRepository.GetReferencesToContent(current.OwnerID, false))
                     {
                         // An owner already recorded by ID and language is not queued again. This
@@ -284,8 +284,8 @@ public class DAMAssetTrackingService : IDAMAssetTrackingService
                 }
                 catch (Exception e)
                 {
-                    // If the owner's own references cannot be read, the owner is not added to the
-                    // results, so that path contributes no usage.
+                    // If the owner or its own references cannot be read, the owner is not added to
+                    // the results, so that path contributes no usage.
                     _logger.LogWarning(e,
                         $"Something went wrong when GetReferencesToContent for {current.OwnerName} with {current.OwnerID} in {current.OwnerLanguage} inside GetReferences");
                     continue;
