@@ -90,7 +90,7 @@ namespace EPiServer.Cms.WelcomeIntegration.UI.Controllers
                 var recipient = new NotificationUser(User.Identity.Name);
                 await _notifier.PostNotificationAsync(new NotificationMessage
                 {
-                    ChannelName = "epi-dam-integration",
+                    ChannelName = Helper.ChannelName,
                     Sender = recipient,
                     Recipients = new[] { recipient },
                     Content = _objectSerializer.Serialize(new DamContentCreationResult
