@@ -20,18 +20,18 @@ public class DAMImageAssetViewComponent : PartialContentComponent<DAMImageAsset>
 {
     private static readonly ILogger Logger = LogManager.GetLogger(typeof(DAMImageAssetViewComponent));
     private readonly IDAMAssetMetadataService _metadataService;
-    private readonly IDAMAssetIdentityResolver _dAMAssetIdentityResolver;
+    private readonly IDAMAssetIdentityResolver _damAssetIdentityResolver;
 
-    public DAMImageAssetViewComponent(IDAMAssetMetadataService metadataService, IDAMAssetIdentityResolver dAmAssetIdentityResolver)
+    public DAMImageAssetViewComponent(IDAMAssetMetadataService metadataService, IDAMAssetIdentityResolver damAssetIdentityResolver)
     {
         _metadataService = metadataService;
-        _dAMAssetIdentityResolver = dAmAssetIdentityResolver;
+        _damAssetIdentityResolver = damAssetIdentityResolver;
     }
     protected override IViewComponentResult InvokeComponent(DAMImageAsset currentContent)
     {
         try
         {
-            DAMAssetIdentity? asset = _dAMAssetIdentityResolver.Get(currentContent.ContentLink);
+            DAMAssetIdentity? asset = _damAssetIdentityResolver.Get(currentContent.ContentLink);
             if (asset != null)
             {
                 var assetId = asset.GetAssetId();

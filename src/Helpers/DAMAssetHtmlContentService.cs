@@ -67,17 +67,17 @@ public static class DAMAssetHtmlContentService
         // giving height="480" width="640"; malformed JSON throws from the deserializer.
         if (renderImageDimensions && assetMetadata.TryGetValue("image_resolution", out var imageResolution) && imageResolution != null && imageResolution.ToString() != null)
         {
-            var dimenstions = JsonSerializer.Deserialize<Dictionary<string, int?>>(imageResolution.ToString());
-            if (dimenstions != null)
+            var dimensions = JsonSerializer.Deserialize<Dictionary<string, int?>>(imageResolution.ToString());
+            if (dimensions != null)
             {
-                if (dimenstions.TryGetValue("height", out var height) && height.HasValue)
+                if (dimensions.TryGetValue("height", out var height) && height.HasValue)
                 {
                     // Invariant culture keeps the digits free of culture-specific grouping in the
                     // attribute value.
                     tag.Attributes.Add("height", height.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }
 
-                if (dimenstions.TryGetValue("width", out var width) && width.HasValue)
+                if (dimensions.TryGetValue("width", out var width) && width.HasValue)
                 {
                     tag.Attributes.Add("width", width.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 }

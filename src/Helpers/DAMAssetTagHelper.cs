@@ -12,15 +12,15 @@ namespace EPiServer.Cms.WelcomeIntegration.UI.Helpers;
 public class DAMAssetTagHelper : TagHelper
 {
     private readonly IDAMAssetMetadataService _metadataService;
-    private readonly IDAMAssetIdentityResolver _dAMAssetIdentityResolver;
+    private readonly IDAMAssetIdentityResolver _damAssetIdentityResolver;
 
     [HtmlAttributeName("content-reference")]
     public Microsoft.AspNetCore.Mvc.ViewFeatures.ModelExpression ContentReferenceExpr { get; set; }
 
-    public DAMAssetTagHelper(IDAMAssetMetadataService metadataService, IDAMAssetIdentityResolver dAMAssetIdentityResolver)
+    public DAMAssetTagHelper(IDAMAssetMetadataService metadataService, IDAMAssetIdentityResolver damAssetIdentityResolver)
     {
         _metadataService = metadataService;
-        _dAMAssetIdentityResolver = dAMAssetIdentityResolver;
+        _damAssetIdentityResolver = damAssetIdentityResolver;
     }
 
     public override async Task ProcessAsync(TagHelperContext context, TagHelperOutput output)
@@ -55,7 +55,7 @@ public class DAMAssetTagHelper : TagHelper
         }
 
         var contentReference = (EPiServer.Core.ContentReference)ContentReferenceExpr.ModelExplorer.Model;
-        var asset = _dAMAssetIdentityResolver.Get(contentReference);
+        var asset = _damAssetIdentityResolver.Get(contentReference);
 
         if (asset == null)
         {

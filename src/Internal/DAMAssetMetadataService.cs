@@ -25,12 +25,12 @@ internal class DAMAssetMetadataService : IDAMAssetMetadataService
     /// </summary>
     public async Task<Dictionary<string, object>?> GetAssetMetadata(Guid id)
     {
-        return await _cache.GetOrCreateAsync(id.ToString(), async factory =>
+        return await _cache.GetOrCreateAsync(id.ToString(), async entry =>
         {
             var assetMetadata = await _cmpAssetApi.GetAssetMetadataById<Dictionary<string, object>?>(id);
             // The expiration is set when the entry is created, so a cached reply is kept for at
             // most that span.
-            factory.AbsoluteExpirationRelativeToNow = _damUiOptions.Value.AssetMetadataCacheExpiration;
+            entry.AbsoluteExpirationRelativeToNow = _damUiOptions.Value.AssetMetadataCacheExpiration;
 
             return assetMetadata;
         }) ?? new Dictionary<string, object>();
