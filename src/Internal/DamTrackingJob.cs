@@ -52,8 +52,8 @@ internal class DamTrackingJob : ScheduledJobBase, IDisposable
             _damAssetTrackingService.GetSyncCandidates,
             async identity => await _damAssetTrackingService.Sync(identity),
             (identity, result) =>
-                result.Item1 != null && result.Item1.Any() ||
-                result.Item2 != null && result.Item2.Any()
+                result.RemovedList != null && result.RemovedList.Any() ||
+                result.TrackedList != null && result.TrackedList.Any()
         ));
 
         return sb.ToString();
