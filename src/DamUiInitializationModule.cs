@@ -31,7 +31,7 @@ public class DAMUiInitializationModule : IInitializableModule
             return;
         }
 
-        var providers = localizationService?.ProviderList?.Where(x => x is EmbeddedXmlLocalizationProvider)?.ToArray();
+        var providers = localizationService.ProviderList?.Where(x => x is EmbeddedXmlLocalizationProvider).ToArray();
 
         if (providers?.Length > 0)
         {
@@ -39,7 +39,7 @@ public class DAMUiInitializationModule : IInitializableModule
             {
                 // Options is read by reflection from a non-public property; a provider without it
                 // is skipped.
-                var providerOptions = localizationProvider!.GetType().GetProperty("Options", BindingFlags.NonPublic | BindingFlags.Instance)?
+                var providerOptions = localizationProvider.GetType().GetProperty("Options", BindingFlags.NonPublic | BindingFlags.Instance)?
                     .GetValue(localizationProvider) as EmbeddedXmlLocalizationProviderOptions;
 
                 if (providerOptions is null)
@@ -48,7 +48,7 @@ public class DAMUiInitializationModule : IInitializableModule
                 }
 
                 // Only a provider that embeds this assembly's resources is removed.
-                var modules = providerOptions.Assemblies?.Where(x => x == typeof(DAMUiInitializationModule).Assembly)?.ToArray();
+                var modules = providerOptions.Assemblies?.Where(x => x == typeof(DAMUiInitializationModule).Assembly).ToArray();
 
                 if (modules?.Length > 0)
                 {

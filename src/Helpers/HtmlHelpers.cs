@@ -89,9 +89,7 @@ public static class HtmlHelpers
                     return HtmlString.Empty;
                 }
 
-                var htmlContent = DAMAssetHtmlContentService.GetHtmlContent(metadata, mimeType.ToString());
-
-                return htmlContent;
+                return DAMAssetHtmlContentService.GetHtmlContent(metadata, mimeType.ToString());
             }
         }
         catch (Exception)
